@@ -1,0 +1,10 @@
+namespace WelraNo {
+	/// <summary>
+	/// None, value 0, is the default when nothing has been opened.
+	/// </summary>
+	enum ArchiveSource : int {
+		None,
+		File,
+		Stream
+	}
+}
