@@ -5,7 +5,7 @@ namespace WelraNo
     using System.Collections;
     internal sealed class UUEncode
     {
-        public static ArrayList ReadEntries(ref Stream BodyStream, ref CodecState Header, ZipArchive.OnLoadingEventHandler EventHandler, Object sender) {
+        public static ArrayList LoadEntries(ref Stream BodyStream, ref ArchiveInfo Header, ZipArchive.OnLoadingEventHandler EventHandler, Object sender) {
             ArrayList sFiles=new ArrayList();
             BodyStream.Seek(0, System.IO.SeekOrigin.Begin);
             long Length=BodyStream.Length;
@@ -13,7 +13,7 @@ namespace WelraNo
             BodyStream.Read(sBuffer, 0, (Int32)Length);
             ByteCursor ptr=ByteCursor.FromBytes(sBuffer);
             Header.HighBound=0;
-            Header.Position=0;
+            Header.CCDOffset=0;
             Header.Total=0;
             while(true)
             {
@@ -61,16 +61,16 @@ namespace WelraNo
                     ZipFile sKeys=new ZipFile();
                     sKeys.EntryName=sFilename;
                     sKeys.Format=CompressionFormat.UUEncode;
-                    sKeys.FullPath=sFilename;
-                    sKeys.HeaderOffsetRaw=(UInt32)sFiles.Count;
-                    sKeys.DataEnd=sOffset;
-                    sKeys.ArchiveStart=sFilenameIndex.Position;
-                    sKeys.ArchiveEnd=sOldplace.Position-sFilenameIndex.Position;
+                    sKeys.EntryPath=sFilename;
+                    sKeys.Index=(UInt32)sFiles.Count;
+                    sKeys.Offset=sOffset;
+                    sKeys.BodyOffset=sFilenameIndex.Position;
+                    sKeys.RawSize=sOldplace.Position-sFilenameIndex.Position;
                     sKeys.CompressedLength=sOldplace.Position+"end".Length-sOffset;
-                    byte[] sTmpBuffer=new byte[sKeys.ArchiveEnd];
+                    byte[] sTmpBuffer=new byte[sKeys.RawSize];
                     System.Buffer.BlockCopy(sFilenameIndex.Buffer, sFilenameIndex.Position, sTmpBuffer, 0, sTmpBuffer.Length);
                     byte[] sSymlink = null;
-                    sKeys.UncompressedLength=UUEncode.DecodeBlock(null, null, sTmpBuffer, 0, sTmpBuffer.Length, ref sSymlink, null);
+                    sKeys.ByteSize=UUEncode.Decode(null, null, sTmpBuffer, 0, sTmpBuffer.Length, ref sSymlink, null);
                     if(EventHandler!=null)
                     {
                         bool cancel=false;
@@ -79,7 +79,7 @@ namespace WelraNo
                             throw new UserTerminatedException();
                         }
                     }
-                    sKeys.UsesDataDescriptor=true;
+                    sKeys.IsValid=true;
                     sFiles.Add(sKeys);
                     ptr=sOldplace.SkipLine();
                     if(ptr==null)
@@ -96,10 +96,10 @@ namespace WelraNo
                     }
                 }
             }
-            Header.Flags=(UInt32)sFiles.Count;
+            Header.Count=(UInt32)sFiles.Count;
             return sFiles;
         }
-        public static Int32 DecodeBlock(object sender, ZipFile sKeys, byte[] Buffer, int Offset, Int32 Length, ref byte[] Target, ZipArchive.OnExtractingEventHandler EventHandler) {
+        public static Int32 Decode(object sender, ZipFile sKeys, byte[] Buffer, int Offset, Int32 Length, ref byte[] Target, ZipArchive.OnExtractingEventHandler EventHandler) {
             if(EventHandler!=null)
             {
                 bool cancel=false;

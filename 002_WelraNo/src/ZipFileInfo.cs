@@ -35,55 +35,58 @@ namespace WelraNo
         /// Zero means no attribute bits set until the entry is filled in from the archive or the
         /// caller.
         /// </summary>
-        internal FileAttributes AttributeFlags = 0;
+        internal FileAttributes Attribs = 0;
         /// <summary>
         /// The three stamps default to the time the object was built, so an entry never read from
         /// an archive reports that moment rather than DateTime.MinValue.
         /// </summary>
-        internal DateTime CreationStamp = DateTime.Now;
-        internal DateTime LastAccessStamp = DateTime.Now;
-        internal DateTime LastWriteStamp = DateTime.Now;
+        internal DateTime CreatedTime = DateTime.Now;
+        internal DateTime AccessTime = DateTime.Now;
+        internal DateTime ModifiedTime = DateTime.Now;
 
-        internal bool UsesDataDescriptor = false;
+        internal bool IsValid = false;
 
         /// <summary>
         /// Empty strings, not null, so FullName and Name never return null on a fresh entry.
         /// </summary>
-        internal string FullPath = "";
+        internal string EntryPath = "";
         internal string EntryName = "";
         /// <summary>
-        /// The long lengths are what the public properties report; the UInt32 raw sizes further
-        /// down are kept separately and cannot hold values above 4 GB.
+        /// The long lengths are what the public properties Length and CompressedSize report.
         /// </summary>
-        internal long UncompressedLength = 0;
+        internal long ByteSize = 0;
         internal long CompressedLength = 0;
 
-        internal bool IsFolder = false;
+        internal bool DirectoryFlag = false;
         internal bool IsEncrypted = false;
 
-        internal long DataStart = 0;
-        internal long DataEnd = 0;
         internal long ArchiveStart = 0;
-        internal long ArchiveEnd = 0;
+        internal long Offset = 0;
+        internal long BodyOffset = 0;
+        internal long RawSize = 0;
 
         internal UInt32 Crc32 = 0;
         internal UInt16 VersionMadeBy = 0;
         internal UInt16 VersionNeeded = 0;
         internal UInt32 DosDateTime = 0;
         internal UInt16 CompressionMethod = 0;
+        /// <summary>
+        /// General purpose bit flags, kept so that a rewritten central directory repeats them.
+        /// </summary>
+        internal UInt16 Flags = 0;
 
         internal UInt16 DiskNumber = 0;
-        internal UInt32 ExternalAttributes = 0;
-        internal UInt32 CompressedSizeRaw = 0;
-        internal UInt32 UncompressedSizeRaw = 0;
+        internal UInt32 LCDSize = 0;
+        internal UInt32 LCDOffset = 0;
+        internal UInt32 Signature = 0;
         /// <summary>
         /// The byte arrays stay null until set, so code reading them must check for null.
         /// </summary>
-        internal byte[] ExtraField = null;
+        internal byte[] FileNameBytes = null;
 
         internal byte[] CommentBytes = null;
         internal byte[] NameBytes = null;
-        internal UInt16 NameLength = 0;
+        internal UInt16 FileNameLen = 0;
         internal UInt16 ExtraLength = 0;
         internal UInt16 CommentLength = 0;
 
@@ -91,7 +94,7 @@ namespace WelraNo
         internal UInt16 InternalAttributes = 0;
         internal byte[] Header = null;
         internal UInt16 EntryIndex = 0;
-        internal UInt32 HeaderOffsetRaw = 0;
+        internal UInt32 Index = 0;
 
         /// <summary>
         /// Internal so entries are only created inside the library, not by callers.
@@ -118,8 +121,8 @@ namespace WelraNo
         /// </summary>
         public System.IO.FileAttributes Attributes
         {
-            get { return AttributeFlags; }
-            set { AttributeFlags = value; }
+            get { return Attribs; }
+            set { Attribs = value; }
         }
 
         /// <summary>
@@ -129,7 +132,7 @@ namespace WelraNo
         {
             // The times, names, sizes and flags are read-only to callers; only Attributes and Tag
             // can be set from outside.
-            get { return CreationStamp; }
+            get { return CreatedTime; }
         }
 
         /// <summary>
@@ -137,7 +140,7 @@ namespace WelraNo
         /// </summary>
         public System.DateTime LastAccessTime
         {
-            get { return LastAccessStamp; }
+            get { return AccessTime; }
         }
 
         /// <summary>
@@ -145,7 +148,7 @@ namespace WelraNo
         /// </summary>
         public System.DateTime LastWriteTime
         {
-            get { return LastWriteStamp; }
+            get { return ModifiedTime; }
         }
 
         /// <summary>
@@ -153,7 +156,7 @@ namespace WelraNo
         /// </summary>
         public string FullName
         {
-            get { return FullPath; }
+            get { return EntryPath; }
         }
 
         /// <summary>
@@ -169,7 +172,7 @@ namespace WelraNo
         /// </summary>
         public long Length
         {
-            get { return UncompressedLength; }
+            get { return ByteSize; }
         }
 
         /// <summary>
@@ -178,6 +181,7 @@ namespace WelraNo
         public long CompressedSize
         {
             get { return CompressedLength; }
+            internal set { CompressedLength = value; }
         }
 
         /// <summary>
@@ -185,7 +189,7 @@ namespace WelraNo
         /// </summary>
         public bool IsDirectory
         {
-            get { return IsFolder; }
+            get { return DirectoryFlag; }
         }
 
         /// <summary>
@@ -194,6 +198,7 @@ namespace WelraNo
         public bool Encrypted
         {
             get { return IsEncrypted; }
+            internal set { IsEncrypted = value; }
         }
     }
 }

@@ -2,7 +2,7 @@ namespace WelraNo {
 	/// <summary>
 	/// None, value 0, is the default when nothing has been opened.
 	/// </summary>
-	enum ArchiveSource : int {
+	enum DataSource : int {
 		None,
 		File,
 		Stream

@@ -5,16 +5,16 @@ namespace WelraNo
 	/// <summary>
 	/// Mutable fields shared by reference; every value starts at zero.
 	/// </summary>
-	internal class CodecState
+	internal class ArchiveInfo
 	{
-		public long LowBound = 0L;
+		public long Start = 0L;
 
 		public long HighBound = 0L;
 
-		public long Position = 0L;
+		public long CCDOffset = 0L;
 
 		public long Total = 0L;
 
-		public uint Flags = 0u;
+		public uint Count = 0u;
 	}
 }
