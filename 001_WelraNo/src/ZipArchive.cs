@@ -1823,7 +1823,7 @@ namespace WelraNo
             string actualFileName = fileName;
             // Only the last path segment is stored. For example "data\test.txt" becomes
             // "test.txt".
-            int recentSlashIndex = actualFileName.LastIndexOf('\\');
+            int recentSlashIndex = actualFileName.LastIndexOfAny("\\/".ToCharArray());
 
             if (recentSlashIndex != -1)
             {
@@ -1954,7 +1954,7 @@ namespace WelraNo
             }
 
             string actualFileName = fileName;
-            int recentSlashIndex = actualFileName.LastIndexOf('\\');
+            int recentSlashIndex = actualFileName.LastIndexOfAny("\\/".ToCharArray());
 
             if (recentSlashIndex != -1)
             {
@@ -2104,7 +2104,7 @@ namespace WelraNo
                 actualFileName = alternativeFileName;
             }
 
-            int recentSlashIndex = actualFileName.LastIndexOf('\\');
+            int recentSlashIndex = actualFileName.LastIndexOfAny("\\/".ToCharArray());
             if (recentSlashIndex != -1)
             {
                 actualFileName = actualFileName.Substring(recentSlashIndex + 1);
@@ -2264,12 +2264,18 @@ namespace WelraNo
                 throw new Exception("Object does not contain a valid zip archive!");
             }
 
+            // CreateEntry needs a password; null means none, as in the AddFile overloads.
+            if (password == null)
+            {
+                password = "";
+            }
+
             // Trailing backslashes are removed so that the last segment, which becomes the root
             // name in the archive, is never empty.
             string fixedPath = directory.TrimEnd("\\".ToCharArray());
             string fixedFileName = fixedPath;
 
-            int recentSlashIndex = fixedFileName.LastIndexOf('\\');
+            int recentSlashIndex = fixedFileName.LastIndexOfAny("\\/".ToCharArray());
             if (recentSlashIndex != -1)
             {
                 fixedFileName = fixedFileName.Substring(
@@ -2741,7 +2747,7 @@ namespace WelraNo
                 string dir = subDirectories[dirIndex];
                 string dirName = dir;
 
-                int recentSlashIndex = dirName.LastIndexOf('\\');
+                int recentSlashIndex = dirName.LastIndexOfAny("\\/".ToCharArray());
                 if (recentSlashIndex != -1)
                 {
 
@@ -2766,7 +2772,7 @@ namespace WelraNo
             {
                 string file = files[fileIndex];
                 string fileName = file;
-                int recentSlashIndex = fileName.LastIndexOf('\\');
+                int recentSlashIndex = fileName.LastIndexOfAny("\\/".ToCharArray());
 
                 if (recentSlashIndex != -1)
                 {

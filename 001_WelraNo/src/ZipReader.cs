@@ -248,19 +248,40 @@ namespace WelraNo
             {
                 read = m_data.Read(buffer, offset, (int)count);
             }
-            catch (System.IO.InvalidDataException)
+            catch (Exception ex)
             {
-                throw new CorruptedZipFileException("bad compressed data");
+                // The framework reports bad deflate data as InvalidDataException, Mono as
+                // IOException.
+                if (!(ex is System.IO.InvalidDataException || ex is System.IO.IOException))
+                {
+                    throw;
+                }
+
+                throw BadData(z, "bad compressed data");
             }
 
             m_crc = UpdateCrc(m_crc, buffer, offset, read);
 
             if (read == 0 && ~m_crc != z.Crc32)
             {
-                throw new CorruptedZipFileException("CRC mismatch");
+                throw BadData(z, "CRC mismatch");
             }
 
             return (uint)read;
+        }
+
+        /// <summary>
+        /// Bad data of an encrypted entry means a wrong password that passed the one-byte check,
+        /// so ZipArchive asks for another; otherwise the archive is corrupted
+        /// </summary>
+        private static Exception BadData(ZipFile z, string detail)
+        {
+            if (z.Encrypted)
+            {
+                return new InvalidZipPasswordException();
+            }
+
+            return new CorruptedZipFileException(detail);
         }
 
         /// <summary>

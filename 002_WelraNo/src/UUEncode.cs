@@ -113,6 +113,7 @@ namespace WelraNo
                 return nLength;
             }
             int nLine=0;
+            int nLeft=0;
             Int32 x=0;
             ByteCursor Source=ByteCursor.FromBytes(Buffer);
             Source=ByteCursor.AdvanceBy(Source, Offset);
@@ -134,7 +135,9 @@ namespace WelraNo
                     }
                     else if(ptr==13 || ptr==10)
                     {
-                        Source=ByteCursor.Next(Source);
+                        if(ptr==13 && Source.Peek()==10) {
+                            Source=ByteCursor.Next(Source);
+                        }
                         if(Source.Peek()==0) {
                             break;
                         }
@@ -150,6 +153,7 @@ namespace WelraNo
                         if(nLine==0)
                         {
                             nLine=ptr;
+                            nLeft=ptr;
                         }
                         else
                         {
@@ -158,13 +162,14 @@ namespace WelraNo
                         }
                     }
                 } while(End.Position > Source.Position && x<4);
-                if(Target!=null && nLength<Target.Length)
+                int nCount=Math.Min(3, nLeft);
+                if(Target!=null && nLength+nCount<=Target.Length)
                 {
-                    Target[nLength]=(byte)(((sBytes[0] << 2) + (sBytes[1] >> 4)));
-                    Target[nLength+1]=(byte)(((sBytes[1] << 4) + (sBytes[2] >> 2)));
-                    Target[nLength+2]=(byte)(((sBytes[2] << 6) + sBytes[3]));
+                    byte[] sDecoded={(byte)((sBytes[0] << 2) + (sBytes[1] >> 4)), (byte)((sBytes[1] << 4) + (sBytes[2] >> 2)), (byte)((sBytes[2] << 6) + sBytes[3])};
+                    System.Buffer.BlockCopy(sDecoded, 0, Target, nLength, nCount);
                 }
-                nLength+=3;
+                nLength+=nCount;
+                nLeft-=nCount;
                 if(EventHandler!=null) 
                 {
                     if(sIndex++>1000 || nLength==sKeys.Length)
@@ -178,7 +183,7 @@ namespace WelraNo
                     }
                 }
             }
-            return nLength-3;
+            return nLength;
         }
     }
 }
