@@ -52,14 +52,7 @@ namespace WelraNo
 
                 Put(record, 0, 0x02014B50u, 4);
                 Put(record, 4, z.VersionMadeBy, 2);
-                Put(record, 6, z.VersionNeeded, 2);
-                Put(record, 8, z.Flags, 2);
-                Put(record, 10, z.CompressionMethod, 2);
-                Put(record, 12, z.DosDateTime, 4);
-                Put(record, 16, z.Crc32, 4);
-                Put(record, 20, (uint)z.CompressedSize, 4);
-                Put(record, 24, (uint)z.ByteSize, 4);
-                Put(record, 28, (uint)z.FileNameBytes.Length, 2);
+                PutShared(record, 6, z);
                 Put(record, 32, (uint)comment.Length, 2);
                 Put(record, 36, z.InternalAttributes, 2);
                 Put(record, 38, z.Signature, 4);
@@ -199,17 +192,25 @@ namespace WelraNo
             byte[] header = new byte[30 + z.FileNameBytes.Length];
 
             Put(header, 0, 0x04034B50u, 4);
-            Put(header, 4, z.VersionNeeded, 2);
-            Put(header, 6, z.Flags, 2);
-            Put(header, 8, z.CompressionMethod, 2);
-            Put(header, 10, z.DosDateTime, 4);
-            Put(header, 14, z.Crc32, 4);
-            Put(header, 18, (uint)z.CompressedSize, 4);
-            Put(header, 22, (uint)z.ByteSize, 4);
-            Put(header, 26, (uint)z.FileNameBytes.Length, 2);
+            PutShared(header, 4, z);
             System.Buffer.BlockCopy(z.FileNameBytes, 0, header, 30, z.FileNameBytes.Length);
 
             return header;
+        }
+
+        /// <summary>
+        /// The fields that local header and central record share, version needed to name length
+        /// </summary>
+        private static void PutShared(byte[] b, int at, ZipFile z)
+        {
+            Put(b, at, z.VersionNeeded, 2);
+            Put(b, at + 2, z.Flags, 2);
+            Put(b, at + 4, z.CompressionMethod, 2);
+            Put(b, at + 6, z.DosDateTime, 4);
+            Put(b, at + 10, z.Crc32, 4);
+            Put(b, at + 14, (uint)z.CompressedSize, 4);
+            Put(b, at + 18, (uint)z.ByteSize, 4);
+            Put(b, at + 22, (uint)z.FileNameBytes.Length, 2);
         }
 
         /// <summary>

@@ -77,6 +77,14 @@ namespace WelraNo
             }
 
             long recordPosition = s.Length - tail + pos;
+
+            // zip puts a Zip64 end record (56 bytes) and its locator (20 bytes) between the
+            // directory and the end record when its input comes from a pipe.
+            if (pos >= 76 && ToUInt32(buffer, pos - 20) == 0x07064B50u && ToUInt32(buffer, pos - 76) == 0x06064B50u)
+            {
+                recordPosition -= 76;
+            }
+
             uint directorySize = ToUInt32(buffer, pos + 12);
             uint directoryOffset = ToUInt32(buffer, pos + 16);
 

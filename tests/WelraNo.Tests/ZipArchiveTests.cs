@@ -400,6 +400,19 @@ namespace WelraNo.Tests
         }
 
         [Fact]
+        public void WeReadWhatZipWritesFromAPipe()
+        {
+            // printf 'hello from a pipe\n' | zip -P secret p.zip -   (Info-ZIP 3.0): a Zip64 end record
+            // stands before the end record, and a data descriptor makes the password check use the time.
+            File.WriteAllBytes(P("p.zip"), Convert.FromBase64String(
+                "UEsDBC0ACQAAAK9+jV3+rf3M//////////8BABQALQEAEAASAAAAAAAAAB4AAAAAAAAA/9OBvUuPE7thSe9Q4Ogc24sMzeKYE4aBc7sptiEGUEsHCP6t/cweAAAAAAAAABIAAAAAAAAAUEsBAh4DLQAJAAAAr36NXf6t/cweAAAAEgAAAAEAAAAAAAAAAQAAAIARAAAAAC1QSwYGLAAAAAAAAAAeAy0AAAAAAAAAAAABAAAAAAAAAAEAAAAAAAAALwAAAAAAAABpAAAAAAAAAFBLBgcAAAAAmAAAAAAAAAABAAAAUEsFBgAAAAABAAEALwAAAGkAAAAAAA=="));
+            var a = Reload("p.zip");
+            Assert.Equal("-", a.Files[0].FullName);
+            Assert.Equal(Encoding.ASCII.GetBytes("hello from a pipe\n"), a.ExtractTo(a.Files[0], "secret"));
+            Assert.Throws<InvalidZipPasswordException>(() => a.ExtractTo(a.Files[0], "wrong"));
+        }
+
+        [Fact]
         public void WeReadTheFrameworksArchive()
         {
             using (var za = new System.IO.Compression.ZipArchive(File.Create(P("theirs.zip")), ZipArchiveMode.Create))
