@@ -100,7 +100,6 @@ namespace WelraNo
             z.CompressionMethod = (ushort)(hasData ? 8 : 0);
             // Bit 11 tells other tools that the name is UTF-8.
             z.Flags = (ushort)((encrypt ? 1 : 0) | (System.Text.Encoding.GetEncoding(charset).CodePage == 65001 ? 0x800 : 0));
-            z.Encrypted = encrypt;
             z.LCDSize = (uint)z.FileNameBytes.Length;
             z.LCDOffset = (uint)(z.Offset + 30 + z.LCDSize);
 

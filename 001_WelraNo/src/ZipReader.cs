@@ -342,7 +342,7 @@ namespace WelraNo
         /// <summary>
         /// Little-endian 16-bit value
         /// </summary>
-        internal static ushort ToUInt16(byte[] b, int at)
+        private static ushort ToUInt16(byte[] b, int at)
         {
             return (ushort)(b[at] | (b[at + 1] << 8));
         }
@@ -350,7 +350,7 @@ namespace WelraNo
         /// <summary>
         /// Little-endian 32-bit value
         /// </summary>
-        internal static uint ToUInt32(byte[] b, int at)
+        private static uint ToUInt32(byte[] b, int at)
         {
             return (uint)(b[at] | (b[at + 1] << 8) | (b[at + 2] << 16) | (b[at + 3] << 24));
         }
