@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Runtime.Remoting;
 using System.Runtime.CompilerServices;
@@ -488,10 +489,16 @@ namespace WelraNo
 
             Zip z = new Zip();
             // An empty archive is written first and then loaded, so the entry list and header come
-            // from parsing the file just written.
-            z.ComZip(fs);
-
-            fs.Close();
+            // from parsing the file just written. The file is closed even when the write fails, so
+            // it is not left locked.
+            try
+            {
+                z.ComZip(fs);
+            }
+            finally
+            {
+                fs.Close();
+            }
             
             Load(fileName);
         }
@@ -2513,7 +2520,6 @@ namespace WelraNo
                 throw new Exception("Object does not contain a valid zip archive!");
             }
 
-            // array refers to the caller's array, so the sort below reorders it in place.
             ZipFile[] array = zfs;
 
             if ((array == null))
@@ -2521,7 +2527,11 @@ namespace WelraNo
                 return;
             }
 
-            int arraySize = zfs.Length;
+            // Entries already removed, or from an earlier load, are passed over as Remove(ZipFile)
+            // passes them, and an entry given twice is removed once; a stale index and offset no
+            // longer describe this archive.
+            array = array.Where(f => f != null && f.IsValid).Distinct().ToArray();
+            int arraySize = array.Length;
 
             if (arraySize == 0)
             {
@@ -2575,6 +2585,11 @@ namespace WelraNo
                     if (m_ds == DataSource.File)
                     {
                         instanceStream.Close();
+                    }
+
+                    if ((OnRemoving != null))
+                    {
+                        OnRemoving(this, array[0]);
                     }
 
                     return;
@@ -3095,6 +3110,11 @@ namespace WelraNo
                     (int)z.Index
                 );
 
+                // The entry leaves this archive. Count is lowered here for uuencoded data, which
+                // has no central directory to rewrite it.
+                z.IsValid = false;
+                m_gzh.Count--;
+
                 if (m_fmt == CompressionFormat.Zip)
                 {
                     x.ComZipEntries(
@@ -3136,6 +3156,7 @@ namespace WelraNo
             }
 
             z.IsValid = false;
+            m_gzh.Count--;
 
             // For Zip, the bytes from the next entry up to the central directory are moved. For
             // uuencoded data, everything up to the end of the stream is moved.

@@ -30,7 +30,7 @@ namespace WelraNo
                         sFilenameIndex=ByteCursor.Next(sFilenameIndex);
                     }
                     ByteCursor index=sFilenameIndex.IndexOfAny(" \t\n");
-                    if(index!=null && index.Current!='n')
+                    if(index!=null && index.Current!='\n')
                     {
                         sFilenameIndex=index.Clone();
                     }

@@ -2,6 +2,7 @@ namespace WelraNo
 {
 	using System;
 	using System.IO;
+	using System.Linq;
 	using System.Text;
 	using System.Collections;
 	using System.Runtime.CompilerServices;
@@ -1445,6 +1446,9 @@ namespace WelraNo
 			if (this.source == 0)
 				throw new Exception("Object does not contain a valid zip archive!");
 
+			if (password == null)
+				password = "";	// no password, as AddFile takes it
+
 			String path = directory.TrimEnd("\\".ToCharArray());
 			String dirname = path;
 			int slash = dirname.LastIndexOf('\\');
@@ -1593,6 +1597,8 @@ namespace WelraNo
 			if (lists == null)
 				return;
 
+			// skip entries already removed or from an earlier load, as Remove(ZipFile) does, and repeats
+			lists = lists.Where(f => f != null && f.UsesDataDescriptor).Distinct().ToArray();
 			int num2 = lists.Length;
 			if (num2 == 0) return;
 
@@ -1629,6 +1635,9 @@ namespace WelraNo
 
 					if (this.source == EntrySource.File)
 						fstream.Close();
+
+					if (this.onRemoving != null)
+						this.onRemoving(this, lists[0]);
 
 					return;
 				}
@@ -1908,6 +1917,8 @@ namespace WelraNo
 				// simple for removing last file
 				stream.Seek(entry.DataEnd + this.state.LowBound, SeekOrigin.Begin);
 				this.entries.RemoveAt((int)entry.HeaderOffsetRaw);
+				entry.UsesDataDescriptor = false;
+				this.state.Flags -= 1;	// uuencode has no directory to recount it
 
 				if (this.format == CompressionFormat.Zip)
 					zz.WriteDirectory(this.Files, stream, ref this.state);
@@ -1938,6 +1949,7 @@ namespace WelraNo
 				eo.HeaderOffsetRaw --;	// reduce according to ordinal offset
 			}
 			entry.UsesDataDescriptor = false;
+			this.state.Flags -= 1;
 
 			UInt32 moveSize = (uint)(this.state.Position - entry.DataEnd - deleteSize);
 

@@ -67,6 +67,12 @@ end
 
             Assert.Throws<NotSupportedException>(() => a.Create(P("new.uu"), true));
             Assert.Throws<NotSupportedException>(() => a.AddFile("x", Abcd, null, FileAttributes.Normal, DateTime.Now));
+
+            // The last entry is removed, then the new last one.
+            a.Remove(a.Files[1]);
+            a.Remove(a.Files[0]);
+            Assert.Empty(a.Files);
+            Assert.Equal(0, new FileInfo(P("in.uu")).Length);
         }
 
         [Fact]

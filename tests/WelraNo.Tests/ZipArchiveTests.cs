@@ -283,9 +283,15 @@ namespace WelraNo.Tests
             var a = NewArchive("rm.zip", "a.txt", "b.txt", "c.txt", "d.txt", "e.txt");
             var removed = new List<string>();
             a.OnRemoving += (s, z) => removed.Add(z.Name);
-            a.Remove(a.Files[1]);
-            a.Remove(new[] { a.Files[2], a.Files[0] });
-            a.Remove(a.Files[1]);
+            ZipFile gone = a.Files[1];
+            a.Remove(gone);
+            // An entry that is gone already is passed over, one given twice is removed once.
+            a.Remove(new[] { a.Files[2], gone, a.Files[0], a.Files[2] });
+            ZipFile e = a.Files[1];
+            a.Remove(e);
+            // The last entry, once removed, is no longer in the archive.
+            a.Remove(e);
+            Assert.Throws<Exception>(() => a.ExtractTo(e, null));
             Assert.Equal(new[] { "b.txt", "a.txt", "d.txt", "e.txt" }, removed);
 
             var b = Reload("rm.zip");
